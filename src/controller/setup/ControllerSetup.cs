@@ -104,12 +104,13 @@ namespace Pelnetec.Controller {
    if(!File.Exists(path) || (File.GetAttributes(path)&FileAttributes.ReparsePoint)!=0)return false;
    dynamic shell=null,shortcut=null;
    try{
-    shell=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+    shell=Activator.CreateInstance(ShellType);
     shortcut=shell.CreateShortcut(path);
     string destination=shortcut.TargetPath;
     return new[]{"PelnetecController.exe","PelnetecBrowser.exe"}.Any(name=>Path.GetFullPath(destination).Equals(Path.Combine(Path.GetFullPath(target),name),StringComparison.OrdinalIgnoreCase));
    }catch{return false;}finally{ReleaseCom(shortcut);ReleaseCom(shell);}
   }
+  static Type ShellType{get{return Type.GetType("WScript.Shell, WScriptShell")??Type.GetTypeFromProgID("WScript.Shell");}}
   static void ReleaseCom(object value){
    if(value!=null && Marshal.IsComObject(value))Marshal.FinalReleaseComObject(value);
   }
@@ -134,7 +135,7 @@ namespace Pelnetec.Controller {
      string temp=p+".new-"+Guid.NewGuid().ToString("N")+".lnk";staged.Add(temp);
      dynamic shell=null,shortcut=null;
      try{
-      shell=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+      shell=Activator.CreateInstance(ShellType);
       shortcut=shell.CreateShortcut(temp);
       bool browser=Path.GetFileName(p)=="撼心浏览器.lnk";
       shortcut.TargetPath=Path.Combine(target,browser?"PelnetecBrowser.exe":"PelnetecController.exe");shortcut.WorkingDirectory=target;shortcut.IconLocation=Path.Combine(target,"pelnetec.ico");shortcut.Description=browser?"撼心浏览器":"撼心互联 Windows 桌面控制端";shortcut.Save();
