@@ -52,9 +52,8 @@ public class SetupTests : Fixture {
         Assert.Equal(new[] { Path.Combine(Target, "mine.txt") }, Directory.GetFileSystemEntries(Target));
         Assert.Null(Registry.CurrentUser.OpenSubKey(Key));
         Directory.Delete(Target, true); Install(); File.WriteAllText(Path.Combine(Target, "mine.txt"), "");
-        Directory.CreateDirectory(Path.Combine(Target, "cache"));
         Assert.Throws<IOException>(() => Install());
-        File.Delete(Path.Combine(Target, "mine.txt"));
+        File.Delete(Path.Combine(Target, "mine.txt")); Directory.CreateDirectory(Path.Combine(Target, "cache"));
         Assert.Throws<IOException>(() => Install());
         Assert.Equal(new[] { Target }, Directory.GetDirectories(Path.GetDirectoryName(Target)).Where(d => !d.Contains("-stage-")));
     }
