@@ -24,7 +24,7 @@ namespace Pelnetec.Controller {
       var copy=Path.Combine(Path.GetTempPath(),"PelnetecControllerUninstall-"+Guid.NewGuid().ToString("N")+".exe");File.Copy(typeof(Setup).Assembly.Location,copy);Process.Start(copy,"--uninstall");return 0;}
      if(MessageBox.Show("卸载撼心互联桌面控制端？\n关闭所有控制端窗口后继续。日志、历史备份和登录会话目录会保留；请先在程序中安全退出。","撼心互联 · 桌面控制端",MessageBoxButtons.OKCancel)!=DialogResult.OK)return 2;var kept=Uninstall(Target);MessageBox.Show("已卸载桌面控制端。"+(kept==null?"":"\n日志已保留在：\n"+kept),"撼心互联 · 桌面控制端");return 0;}
     if(args.Length!=0)throw new Exception("不支持的安装参数");
-    if(MessageBox.Show("安装撼心互联桌面控制端 0.1.30-dashboard1？\n仅当前用户，独立目录：\n"+Target+"\n\n需要 Windows 10/11 x64、.NET Framework 4.8、Microsoft Edge WebView2 Runtime。","撼心互联 · 桌面控制端",MessageBoxButtons.OKCancel)!=DialogResult.OK)return 2;
+    if(MessageBox.Show("安装撼心互联桌面控制端 "+BuildInfo.Version+"？\n仅当前用户，独立目录：\n"+Target+"\n\n需要 Windows 10/11 x64、.NET Framework 4.8、Microsoft Edge WebView2 Runtime。","撼心互联 · 桌面控制端",MessageBoxButtons.OKCancel)!=DialogResult.OK)return 2;
     var previous=Install(Target,Register,null);
     if(MessageBox.Show("安装完成，已在桌面和开始菜单创建“撼心互联”和“撼心浏览器”快捷方式。"+(previous==null?"":"\n旧版程序及日志已保留在：\n"+previous)+"\n是否启动桌面控制端？","撼心互联 · 桌面控制端",MessageBoxButtons.YesNo)==DialogResult.Yes)Process.Start(Path.Combine(Target,"PelnetecController.exe"));
     return 0;
@@ -145,7 +145,7 @@ namespace Pelnetec.Controller {
     foreach(var old in ownedLegacy)File.Delete(old);
     registering=true;
     using(var key=Registry.CurrentUser.CreateSubKey(registryKey)){
-     key.SetValue("DisplayName","撼心互联 · 桌面控制端");key.SetValue("Publisher","撼心互联");key.SetValue("DisplayVersion","0.1.30-dashboard1");key.SetValue("InstallLocation",target);
+     key.SetValue("DisplayName","撼心互联 · 桌面控制端");key.SetValue("Publisher","撼心互联");key.SetValue("DisplayVersion",BuildInfo.Version);key.SetValue("InstallLocation",target);
      key.SetValue("DisplayIcon",Path.Combine(target,"PelnetecController.exe"));key.SetValue("UninstallString","\""+Path.Combine(target,"ControllerSetup.exe")+"\" --uninstall");key.SetValue("NoModify",1,RegistryValueKind.DWord);key.SetValue("NoRepair",1,RegistryValueKind.DWord);
     }
    }catch{
