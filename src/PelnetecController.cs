@@ -10,7 +10,7 @@ using System.Web.Script.Serialization;
 namespace Pelnetec.Controller {
 public static class BuildInfo { public const string Version = "0.1.30-dashboard1"; public const string BuiltAt = "2026-11-19T22:25+08:00"; }
 public static class Policy {
-    public static Uri Root = new Uri("https://portal.example/pc/");
+    public static Uri Root = new Uri(Site);
     public static readonly string DataRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Pelnetec", "Controller");
     public const string Site = "https://portal.example/pc/"; public const string Product = "示例科技 · 桌面控制端";
     public static string NavigationKey(string address) {
