@@ -17,8 +17,7 @@ public static class Policy {
         if (!Trusted(address)) return "";
         Uri u = new Uri(address);
         string p = u.AbsolutePath;
-        System.Collections.Specialized.NameValueCollection q = HttpUtility.ParseQueryString(u.Query);
-        string target = q["next"];
+        string target = HttpUtility.ParseQueryString(u.Query)["next"];
         if (p == "/pc/" || p == "/pc/index.php") {
             if (target == "control.html" || target == "control.php") return "control";
             if (target == "workspace.php" || target == "workspace.html") return "workspace";
@@ -43,7 +42,7 @@ public static class Policy {
         if (manifest == null || manifest.Count < 5 || !manifest.ContainsKey("PelnetecController.exe")) throw new InvalidDataException("安装清单不完整");
         foreach (var item in manifest) {
             if (Path.GetFileName(item.Key) != item.Key || item.Key == "." || item.Key == "..") throw new InvalidDataException("非法安装路径");
-            string p=Path.Combine(folder,item.Key); if(Hash(p)!=item.Value) throw new InvalidDataException("文件校验失败："+item.Key);
+            if(Hash(Path.Combine(folder,item.Key))!=item.Value) throw new InvalidDataException("文件校验失败："+item.Key);
         }
     }
 }
